@@ -1,0 +1,9 @@
+namespace ColorRegUtil
+{
+    /// <summary>
+    /// Empty class; holds no members.
+    /// </summary>
+    class ColorRegPJL
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace ColorRegUtil
+{
+    /// <summary>
+    /// Placeholder type with no members.
+    /// </summary>
+    class WinPrintQueues
+    {
+    }
+}
