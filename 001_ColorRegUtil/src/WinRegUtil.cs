@@ -11,8 +11,9 @@ namespace ColorRegUtil
         /// </summary>
         public static string ReadStr(string name)
         {
-            // An empty machine name opens the local registry; the root key is never closed here.
-            RegistryKey keyRoot = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+            // The local machine's HKLM, which also works under Mono; the root key is never closed
+            // here.
+            RegistryKey keyRoot = Registry.LocalMachine;
             RegistryKey key = keyRoot.OpenSubKey(RegistryUninstallSubKeyPath);
             if (key == null)
             {

@@ -16,6 +16,9 @@ namespace WinIoLibNet
         // Read buffer from printer
         int Read(byte[] bytes, int offset, int len);
 
+        // True when the printer has reply bytes waiting
+        bool DataAvailable { get; }
+
         // Size of TCP receive buffer
         int ReceiveBufferSize { get; }
 

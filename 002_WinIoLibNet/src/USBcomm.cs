@@ -15,12 +15,15 @@ namespace WinIoLibNet
         private int bufferSize = 4192;
         private int iMaxWaitSec;
         private IntPtr phandleInfo;
+        // Reply bytes that DataAvailable read ahead; the next Read hands them out first.
+        private List<byte> listPendingBytes;
 
         public int ReceiveBufferSize { get { return bufferSize; } }
 
         public USBcomm()
         {
             listPausedPrinters = new List<string>();
+            listPendingBytes = new List<byte>();
         }
 
         public void Connect(string address, int port, int iMaxWaitSec, bool bReadResponse)
@@ -51,11 +54,39 @@ namespace WinIoLibNet
                 throw new System.NotImplementedException("offset must be 0 for USB read, for now");
             }
 
+            if (listPendingBytes.Count > 0)
+            {
+                int n = Math.Min(len, listPendingBytes.Count);
+                listPendingBytes.CopyTo(0, bytes, 0, n);
+                listPendingBytes.RemoveRange(0, n);
+                return n;
+            }
+
             int bytesread;
             WinIoLibNetFxStatus status;
             // The status is ignored, so a failed read is reported only through bytesread.
             status = WinIoLib.ReadUsbPort(devicePath, bytes, (uint) len, out bytesread, (uint)iMaxWaitSec * 1000);
             return bytesread;
+        }
+
+        public bool DataAvailable
+        {
+            get
+            {
+                if (listPendingBytes.Count == 0)
+                {
+                    // The native library can only read, so a read that does not wait tells
+                    // whether reply bytes are waiting; they are kept for the next Read.
+                    byte[] bytes = new byte[bufferSize];
+                    int bytesread;
+                    WinIoLib.ReadUsbPort(devicePath, bytes, (uint) bytes.Length, out bytesread, 0);
+                    for (int i = 0; i < bytesread; i++)
+                    {
+                        listPendingBytes.Add(bytes[i]);
+                    }
+                }
+                return listPendingBytes.Count > 0;
+            }
         }
 
         public void BeginWriteParts()

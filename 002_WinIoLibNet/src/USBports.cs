@@ -86,15 +86,14 @@ namespace WinIoLibNet
         public static string[] DiscoverPorts()
         {
             IntPtr szDevicePaths = IntPtr.Zero;
-            // The native call receives this pointer by reference, and its value is then read as
-            // the length; the allocated block is freed either way.
-            IntPtr nResultsLength = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
+            // The native call sets this value, passed by reference, to the count of paths found;
+            // it is a number, not a block, so nothing is freed.
+            IntPtr nResultsLength = IntPtr.Zero;
 
             string sToken = @"<;>";
             bool bResult = WinIoLibPinvoke.IOLib_Discovery_USB(sToken, ref szDevicePaths, ref nResultsLength);
             int iResultsLength = nResultsLength.ToInt32();
 
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(nResultsLength);
             if (bResult == true && iResultsLength > 0)
             {
                 string files = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(szDevicePaths);

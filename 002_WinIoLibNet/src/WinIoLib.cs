@@ -369,13 +369,14 @@ namespace WinIoLibNet
             bool isMore = true;
             int iTotal = 0, iIndex = 0;
             IntPtr sFilePaths = IntPtr.Zero;
-            IntPtr nResultsLength = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
+            IntPtr nResultsLength = IntPtr.Zero;
             string sDelimiter = @"<;>";
 
             if (nPortType == WinIoLibNetPortType.USB)
             {
                 bResult = WinIoLibPinvoke.IOLib_Discovery_USB(sDelimiter, ref sFilePaths, ref nResultsLength);
-                // As in DiscoverPorts, the pointer passed by reference is read back as the length.
+                // As in DiscoverPorts, the native side sets the value passed by reference to the
+                // count of paths found.
                 int iResultsLength = nResultsLength.ToInt32();
 
                 if (bResult == true && iResultsLength > 0)
@@ -402,7 +403,6 @@ namespace WinIoLibNet
                         listFiles.Add(sTmp);
                     }
                 }
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(nResultsLength);
             }
             return bResult;
         }
