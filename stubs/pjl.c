@@ -185,6 +185,10 @@ void pjl_write(pjl_device *d, const unsigned char *data, size_t n)
 size_t pjl_read(pjl_device *d, unsigned char *buf, size_t size)
 {
     size_t n = d->nreply < size ? d->nreply : size;
+    if (n == 0)
+    {
+        return 0;
+    }
     memcpy(buf, d->reply, n);
     memmove(d->reply, d->reply + n, d->nreply - n);
     d->nreply -= n;

@@ -8,13 +8,9 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("Stand")]
     public class ColorRegUtilTests
     {
-        public ColorRegUtilTests()
-        {
-            Stand.Start();
-        }
-
         /// <summary>
         /// Opens the main window, then types each address and clicks Read; returns the log.
         /// </summary>

@@ -3,16 +3,19 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
-// The stand-in devices and printer are shared, and the window reads one config.xml.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Tests
 {
     /// <summary>
     /// The device folders that the tests use, as USB ports through WINIOLIB_DEVICES, and the
-    /// stand-in printer answering on a loopback address at port 9100 as USB001 does.
+    /// stand-in printer answering on a loopback address at port 9100 as USB001 does. The tests
+    /// share them, and the window's config.xml, in one collection that runs one test at a time.
     /// </summary>
-    static class Stand
+    [CollectionDefinition("Stand")]
+    public class StandCollection : ICollectionFixture<Stand>
+    {
+    }
+
+    public class Stand : IDisposable
     {
         public static readonly string Devices = Path.Combine(Path.GetTempPath(), "winiolib-" + Guid.NewGuid().ToString("N"));
         public static readonly string Address = "127.0.0." + new Random().Next(2, 255);
@@ -37,21 +40,15 @@ namespace Tests
             });
             // It says so once it listens.
             printer.StandardOutput.ReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-            {
-                printer.Kill();
-                Directory.Delete(Devices, true);
-            };
+        }
+
+        public void Dispose()
+        {
+            printer.Kill();
+            Directory.Delete(Devices, true);
         }
 
         public const string USB001 = "USB001";
-
-        /// <summary>
-        /// Makes the devices and starts the printer, once, before a test uses them.
-        /// </summary>
-        public static void Start()
-        {
-        }
 
         public static string DeviceFile(string port, string file)
         {

@@ -9,15 +9,11 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("Stand")]
     public class WinIoLibNetTests
     {
         const string InfoReply = "@PJL INFO ID\r\n\"CR-840\"\r\n\f";
         const string StatusReply = "@PJL INFO STATUS\r\nCODE=10001\r\nDISPLAY=\"READY\"\r\nONLINE=TRUE\r\n\f";
-
-        public WinIoLibNetTests()
-        {
-            Stand.Start();
-        }
 
         static string Address(bool usb)
         {
