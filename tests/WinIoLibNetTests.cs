@@ -58,12 +58,15 @@ namespace Tests
             string file = Path.GetTempFileName();
             byte[] job = Enumerable.Range(0, 10000).Select(i => (byte)(i % 251)).ToArray();
             File.WriteAllBytes(file, job);
+            string empty = Path.GetTempFileName();
             Stand.Received(Stand.USB001, 0);
             WinIoLibPinvoke.IOLib_PausePrinter("Queue B");
             try
             {
                 using (PJLcomm pjl = new PJLcomm(Address(usb)))
                 {
+                    // An empty file sends nothing and has no port to close.
+                    pjl.WriteFile(empty);
                     pjl.WriteFile(file);
                     Assert.Equal(job.Length, pjl.lWriteFileTotalBytes);
                     Assert.Equal(job.Length, pjl.lWriteFileBytesSent);
@@ -76,6 +79,7 @@ namespace Tests
             {
                 WinIoLibPinvoke.IOLib_ResumePrinter("Queue B");
                 File.Delete(file);
+                File.Delete(empty);
             }
         }
 
@@ -137,6 +141,12 @@ namespace Tests
             Assert.Equal(WinIoLibNetFxStatus.Success, status);
             string hex = string.Join(" ", Stand.Eeprom.Select(b => b.ToString("X2")));
             Assert.Equal(cmd + "\r\n" + hex + "\r\n\f", sResponse);
+
+            // A last command that is not answered fails after the empty reads, not the whole wait.
+            DateTime start = DateTime.Now;
+            status = WinIoLib.WriteReadPJLWithRetry(USBports.Name2Path("USB001"), WinIoLibNetPortType.USB, cmd + "\r\n@PJL SET COPIES=1\r\n", 5, 20, out sResponse);
+            Assert.Equal(WinIoLibNetFxStatus.Fail, status);
+            Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(10));
         }
 
         [Fact]

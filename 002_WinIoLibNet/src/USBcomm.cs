@@ -64,8 +64,11 @@ namespace WinIoLibNet
 
             int bytesread;
             WinIoLibNetFxStatus status;
-            // The status is ignored, so a failed read is reported only through bytesread.
             status = WinIoLib.ReadUsbPort(devicePath, bytes, (uint) len, out bytesread, (uint)iMaxWaitSec * 1000);
+            if (status != WinIoLibNetFxStatus.Success)
+            {
+                throw new System.ApplicationException("USB: " + status);
+            }
             return bytesread;
         }
 
@@ -130,8 +133,11 @@ namespace WinIoLibNet
         }
         private void ClosePort()
         {
+            // EndWriteParts also runs with no block, as after an empty file: nothing to close.
+            if (phandleInfo == IntPtr.Zero) return;
             WinIoLibPinvoke.IOLib_ClosePort(phandleInfo);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(phandleInfo);
+            phandleInfo = IntPtr.Zero;
 
         }
 

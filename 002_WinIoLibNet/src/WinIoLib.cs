@@ -71,18 +71,18 @@ namespace WinIoLibNet
                         string sSubString = null;
 
                         readBuf.Initialize();
-                        if (WinIoLibPinvoke.IOLib_ReadPort(sDevicePath, (int)nPortType, readBuf, (uint)readBuf.Length, nBytesRead, 1000) != 0)
+                        if (WinIoLibPinvoke.IOLib_ReadPort(sDevicePath, (int)nPortType, readBuf, (uint)readBuf.Length, nBytesRead, 1000) != (int)WinIoLibNetFxStatus.Success)
                         {
                             bReadFailed = true;
                         }
                         else
                         {
-                            // Despite its name, a true bReadFailed means data was received: a
-                            // non-zero byte count with a first byte that is not NUL.
-                            bReadFailed = (System.Runtime.InteropServices.Marshal.ReadInt32(nBytesRead) > 0) && readBuf[0] != 0;
+                            // Data was received only with a non-zero byte count and a first byte
+                            // that is not NUL.
+                            bReadFailed = !((System.Runtime.InteropServices.Marshal.ReadInt32(nBytesRead) > 0) && readBuf[0] != 0);
                         }
 
-                        if (bReadFailed)
+                        if (!bReadFailed)
                         {
                             int iIndex = -1;
                             string sTemp = null;
