@@ -77,9 +77,8 @@ namespace WinIoLibNet
                         }
                         else
                         {
-                            // Data was received only with a non-zero byte count and a first byte
-                            // that is not NUL.
-                            bReadFailed = !((System.Runtime.InteropServices.Marshal.ReadInt32(nBytesRead) > 0) && readBuf[0] != 0);
+                            // A zero byte count or a NUL first byte means no data was received.
+                            bReadFailed = System.Runtime.InteropServices.Marshal.ReadInt32(nBytesRead) <= 0 || readBuf[0] == 0;
                         }
 
                         if (!bReadFailed)
