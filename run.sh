@@ -7,9 +7,9 @@ set -e
 cd "$(dirname "$0")"
 address=${PRINTER_ADDRESS:-127.0.0.2}
 make -s -C stubs
-dotnet build 001_ColorRegUtil/ColorRegUtil.csproj -nologo -v q
+dotnet build ColorRegUtil/ColorRegUtil.csproj -nologo -v q
 stubs/printer "$address" 9100 stubs/sample/USB001 &
 trap "kill $!" EXIT
 export WINIOLIB_DEVICES="$PWD/stubs/sample" LD_LIBRARY_PATH="$PWD/stubs"
-cd 001_ColorRegUtil/bin/Debug/net48
+cd ColorRegUtil/bin/Debug/net48
 mono ColorRegUtil.exe
