@@ -30,7 +30,7 @@ namespace WinIoLibNet
         {
             // Any type other than USB falls back to TCP. iPort and iMaxWaitSec must be set before
             // this call, since they are passed on here.
-            comm = dType==WinIoLibNetPortType.USB ? (IPjlComm) new USBcomm() : (IPjlComm) new P9100comm();
+            comm = dType==WinIoLibNetPortType.USB ? (IPjlComm) new USBcomm() : new P9100comm();
             comm.Connect(address, iPort, iMaxWaitSec, true);
         }
 

@@ -71,7 +71,6 @@ namespace WinIoLibNet
                 return null;
             }
             string tmp = System.Text.Encoding.ASCII.GetString(sPortName);
-            string tmp2 = tmp.Trim(new char[] {'\0'});
             // Keeps the text before the first NUL, empty when the name is empty; with no NUL the
             // whole 256-character string is returned.
             int pos1 = tmp.IndexOf('\0'); // cheap way to return only the original port name character from what we get back

@@ -23,7 +23,7 @@ namespace WinIoLibNet
         }
                 
         /// <summary>
-        /// Wrapper around IOLib_WritePort. It writes a PJL command and reads the response. It repeats the entire operation up to 'sec' seconds until it succeeds.
+        /// Wrapper around IOLib_WriteReadPJL. It writes a PJL command and reads the response. It repeats the entire operation up to iMaxWaitSeconds seconds until it succeeds.
         /// </summary>
         /// <param name="sDevicePath"></param>
         /// <param name="nPortType"></param>
@@ -123,7 +123,7 @@ namespace WinIoLibNet
         }
 
         /// <summary>
-        /// Opens the port with a fixed type value of 3 and uses 5-second write and read timeouts.
+        /// Opens the port as a USB port and uses 5-second write and read timeouts.
         /// The response is decoded from the whole 20048-byte buffer, trailing NULs included,
         /// because the read count is not used.
         /// </summary>
@@ -137,31 +137,31 @@ namespace WinIoLibNet
             System.IntPtr nBytesRead = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
             WinIoLib.IOLIBHANDLE objHandle;
             objHandle.nPortType = 0;
-            objHandle.uHandle = (System.IntPtr)0;
-            int hhSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(WinIoLib.IOLIBHANDLE));
-            IntPtr phh = System.Runtime.InteropServices.Marshal.AllocHGlobal(hhSize);
-            System.Runtime.InteropServices.Marshal.StructureToPtr(objHandle, phh, false);
+            objHandle.uHandle = IntPtr.Zero;
+            int nHandleSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(WinIoLib.IOLIBHANDLE));
+            IntPtr phandleInfo = System.Runtime.InteropServices.Marshal.AllocHGlobal(nHandleSize);
+            System.Runtime.InteropServices.Marshal.StructureToPtr(objHandle, phandleInfo, false);
             
-            result = WinIoLibPinvoke.IOLib_OpenPort(sPort, 3, phh);
+            result = WinIoLibPinvoke.IOLib_OpenPort(sPort, (int)WinIoLibNetPortType.USB, phandleInfo);
 
             if (result)
             {
                 result = false;
-                nResult = WinIoLibPinvoke.IOLib_WritePortEx(phh, sendBytes, sPJL.Length, 5000);
+                nResult = WinIoLibPinvoke.IOLib_WritePortEx(phandleInfo, sendBytes, sPJL.Length, 5000);
                 if (nResult == (int) WinIoLibNetFxStatus.Success)
                 {
-                    nResult = WinIoLibPinvoke.IOLib_ReadPortEx(phh, readBuf, (uint)readBuf.Length, nBytesRead, 5000);
+                    nResult = WinIoLibPinvoke.IOLib_ReadPortEx(phandleInfo, readBuf, (uint)readBuf.Length, nBytesRead, 5000);
                     if (nResult == (int)WinIoLibNetFxStatus.Success)
                     {
                         sResponse = System.Text.Encoding.ASCII.GetString(readBuf);
                         result = true;
                     }
                 }
-                WinIoLibPinvoke.IOLib_ClosePort(phh);
+                WinIoLibPinvoke.IOLib_ClosePort(phandleInfo);
             }
 
             System.Runtime.InteropServices.Marshal.FreeHGlobal(nBytesRead);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(phh);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(phandleInfo);
             return result;
         }
 
@@ -185,10 +185,6 @@ namespace WinIoLibNet
             if (status == WinIoLibNetFxStatus.Success)
             {
                 status = (WinIoLibNetFxStatus)WinIoLibPinvoke.IOLib_PortNameFromDevicePath(sDevicePath, (int)nPortType, portName, (uint)portName.Length);
-                if (status == WinIoLibNetFxStatus.Success)
-                {
-                    System.Text.Encoding.ASCII.GetString(portName);
-                }
             }
 
             // Matching print queues are paused before the native write and read, and resumed
@@ -304,7 +300,6 @@ namespace WinIoLibNet
                 status = (WinIoLibNetFxStatus) WinIoLibPinvoke.IOLib_GetAllPrinterNames(szPortName, Delimiter, ref szPrinters, nPrintersLength);
                 if (status == WinIoLibNetFxStatus.Success)
                 {
-                    int l = System.Runtime.InteropServices.Marshal.ReadInt32(nPrintersLength);
                     if (System.Runtime.InteropServices.Marshal.ReadInt32(nPrintersLength) > 0)
                     {
                         sPs = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(szPrinters);
@@ -447,16 +442,16 @@ namespace WinIoLibNet
         public static WinIoLibNetFxStatus QueryDeviceID(string sDevicePath, out string sResponse)
         {
             byte[] bufDeviceId = new byte[2048];
-            IntPtr iBytesRead = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
+            IntPtr nBytesRead = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
 
-            WinIoLibNetFxStatus r = (WinIoLibNetFxStatus)WinIoLibPinvoke.IOLib_QueryDeviceID(sDevicePath, bufDeviceId, (uint)bufDeviceId.Length, iBytesRead);
+            WinIoLibNetFxStatus r = (WinIoLibNetFxStatus)WinIoLibPinvoke.IOLib_QueryDeviceID(sDevicePath, bufDeviceId, (uint)bufDeviceId.Length, nBytesRead);
 
-            int sts = System.Runtime.InteropServices.Marshal.ReadInt32(iBytesRead);
+            int iBytesRead = System.Runtime.InteropServices.Marshal.ReadInt32(nBytesRead);
             // The byte count includes one trailing terminator, which is dropped: 5 bytes read
             // gives 4 characters. Any failure, or a count of 1 or less, leaves the response null.
-            sResponse = (r == WinIoLibNetFxStatus.Success && sts > 1) ? System.Text.Encoding.ASCII.GetString(bufDeviceId, 0, sts - 1) : null;
+            sResponse = (r == WinIoLibNetFxStatus.Success && iBytesRead > 1) ? System.Text.Encoding.ASCII.GetString(bufDeviceId, 0, iBytesRead - 1) : null;
 
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(iBytesRead);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(nBytesRead);
             return r;
         }
 
